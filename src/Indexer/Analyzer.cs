@@ -451,7 +451,8 @@ namespace Yarm.Indexer
                 {
                     // The order matters here. An exact match from search() is replaced by the CRC
                     // search whenever the CRC matches. A CHD with a different SHA1 is used only
-                    // when no CRC match exists.
+                    // when no CRC match exists. A component is missing only when none of the three
+                    // searches finds it.
                     if (fc.GameComponentsDb.Contains(gc))
                     {
                         gc.Founds = fc.GameComponentsDb.search(gc);
@@ -467,7 +468,7 @@ namespace Yarm.Indexer
                         gc.Founds = fc.GameComponentsDb.searchCHD(gc);
                         continue;
                     }
-                    else
+                    else if (!fc.GameComponentsDb.Contains(gc))
                     {
                         Yarm.Stats.Logger.Singleton.Log("Missing component:" + gc.Name+" "+gc.GetType().Name);
                         gc.Missing = true;

@@ -234,14 +234,16 @@ namespace Yarm.Indexer
                 Logger.Singleton.Log("FolderCrawler Aborted");
             }
             Logger.Singleton.Log("FolderCrawler Thread Terminated");
+            Logger.Singleton.Flush();
         }
 
         private string getDrive(string path)
         {
             if (path.Length < 2) return null;
             // Searches from index 2 to skip the leading backslashes of a network path, so a share
-            // root is kept whole as the key; for "C:\roms\a.zip" the key is "C:".
-            int i1 = path.IndexOf("\\",2);
+            // root is kept whole as the key; for "C:\roms\a.zip" the key is "C:", for
+            // "/data/roms/a.zip" it is "/data".
+            int i1 = path.IndexOf(Path.DirectorySeparatorChar,2);
             return path.Substring(0, i1);
         }
 
@@ -279,9 +281,9 @@ namespace Yarm.Indexer
 
             List<List<string>> output = new List<List<string>>();
 
-            // With 10 files and 3 threads each chunk holds 3, and the last file forms a fourth
-            // list, which Crawl later drops when it caps to nbThreads lists.
-            int nbElemByThread = files.Count / nbThread;
+            // Rounded up, so there are never more lists than threads: with 10 files and 3 threads
+            // the chunks hold 4, 4 and 2.
+            int nbElemByThread = (files.Count + nbThread - 1) / nbThread;
             int j = 0;
 
             List<string> list = new List<string>();
