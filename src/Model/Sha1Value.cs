@@ -123,9 +123,9 @@ namespace Yarm.Model
 
         public override string ToString()
         {
-            // X8 and X4 are minimum widths, so a full 64-bit v1 prints as 16 digits, the layout
-            // fromString reads back.
-            string fmt = string.Format("{0:X8}{1:X8}{2:X4}", v1, v2, v3);
+            // Padded to 16 + 16 + 8 digits, the layout fromString reads back, leading zeros
+            // included.
+            string fmt = string.Format("{0:X16}{1:X16}{2:X8}", v1, v2, v3);
             return fmt;
         }
     }
