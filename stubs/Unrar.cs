@@ -24,7 +24,7 @@ namespace Schematrix
 
     public class Unrar
     {
-        public enum OpenMode { List, Extract }
+        public enum OpenMode { Extract }
 
         private Stream file;
         private RarReader reader;

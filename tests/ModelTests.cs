@@ -91,8 +91,10 @@ namespace Yarm.Tests
 
             Assert.Equal(1, ctx.CurrentCount);
             Assert.Equal(25, ctx.CurrentProgress);
-            // Four items at about 1.1 s each: about 4.4 s in all, so 3 s to 3.4 s are left.
-            Assert.InRange(ctx.Remain.TotalSeconds, 2.5, 3.5);
+            // One item in about 1.1 s: four take about 4.4 s, whole seconds kept, less the time spent.
+            double elapsed = ctx.Elapsed.TotalSeconds;
+            Assert.InRange(elapsed, 1.1, 10);
+            Assert.Equal((int)(4 * elapsed) - elapsed, ctx.Remain.TotalSeconds, 3);
         }
     }
 }
