@@ -18,21 +18,23 @@ namespace SevenZip
     {
         private SevenZipArchive archive;
         private List<SevenZipArchiveEntry> entries;
+        private List<string> archiveFileNames;
+        private List<ArchiveFileInfo> archiveFileData;
 
         public SevenZipExtractor(string path)
         {
             archive = SevenZipArchive.Open(path);
             entries = archive.Entries.ToList();
+            // Built once: callers index both lists inside their loop over the entries.
+            archiveFileNames = entries.Select(e => e.Key).ToList();
+            archiveFileData = entries.Select(e => new ArchiveFileInfo { Size = e.Size, Crc = (uint)e.Crc }).ToList();
         }
 
         public int FilesCount { get { return entries.Count; } }
 
-        public IList<string> ArchiveFileNames { get { return entries.Select(e => e.Key).ToList(); } }
+        public IList<string> ArchiveFileNames { get { return archiveFileNames; } }
 
-        public IList<ArchiveFileInfo> ArchiveFileData
-        {
-            get { return entries.Select(e => new ArchiveFileInfo { Size = e.Size, Crc = (uint)e.Crc }).ToList(); }
-        }
+        public IList<ArchiveFileInfo> ArchiveFileData { get { return archiveFileData; } }
 
         public void ExtractFile(int index, Stream stream)
         {
