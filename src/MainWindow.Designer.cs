@@ -108,12 +108,13 @@ namespace Yarm
             this.zipRatioLabel.AutoSize = true;
             this.zipRatioLabel.Location = new System.Drawing.Point(220, 143);
             this.zipRatioLabel.Name = "zipRatioLabel";
-            this.zipRatioLabel.Text = "Zip ratio (0-9):";
+            this.zipRatioLabel.Text = "Zip ratio (1-9):";
             // 
             // zipRatioNumericUpDown
             // 
             this.zipRatioNumericUpDown.Location = new System.Drawing.Point(320, 140);
             this.zipRatioNumericUpDown.Maximum = new decimal(new int[] { 9, 0, 0, 0 });
+            this.zipRatioNumericUpDown.Minimum = new decimal(new int[] { 1, 0, 0, 0 });
             this.zipRatioNumericUpDown.Name = "zipRatioNumericUpDown";
             this.zipRatioNumericUpDown.Size = new System.Drawing.Size(60, 20);
             this.zipRatioNumericUpDown.TabIndex = 4;
