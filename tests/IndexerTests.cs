@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -92,6 +93,20 @@ namespace Yarm.Tests
             FolderCrawler crawler = Crawl(t, t.Worker(2));
 
             Assert.Equal(5, crawler.GameDb.Db.Values.Sum(l => l.Count));
+        }
+
+        [Fact]
+        public void Sha1StreamHashesABlockAtAnOffsetOnceAndLeavesTheBufferAlone()
+        {
+            byte[] buffer = Encoding.ASCII.GetBytes("headdata");
+            var stream = new SHA1Stream();
+
+            stream.Write(buffer, 4, 4);
+            stream.Close();
+            stream.Dispose();
+
+            Assert.Equal("headdata", Encoding.ASCII.GetString(buffer));
+            Assert.Equal(BitConverter.ToString(SHA1.Create().ComputeHash(Encoding.ASCII.GetBytes("data"))).Replace("-", ""), stream.getHash());
         }
 
         private static Sha1Value ReadChd(TestData t, byte[] bytes, out bool opened)

@@ -67,11 +67,17 @@ namespace Yarm.Tests
             sample.Name = "s1.wav";
             sample.Sha1 = Sha1Value.fromSample(sample);
             own.addComponent(sample);
+            var nosnd = new Game();
+            nosnd.Name = "nosnd";
+            nosnd.SampleOf = "ghost";
             var db = new GameDatabase();
             db.Add(game);
             db.Add(own);
+            db.Add(nosnd);
 
             db.CheckMAMEDb();
+
+            Assert.Null(db.getMAMESampleSet("ghost"));
 
             SampleSet shared = db.getMAMESampleSet("shared");
             Assert.Equal(new[] { "s1.wav" }, shared.Components.Select(c => c.Name));

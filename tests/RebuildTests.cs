@@ -2,7 +2,11 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
+using Ionic.Zip;
 using Xunit;
+using Yarm.Indexer;
+using Yarm.Stats;
 
 namespace Yarm.Tests
 {
@@ -18,7 +22,18 @@ namespace Yarm.Tests
             t.Zip("pacman.zip", "a.bin", "b.bin");
             t.Copy("pacmanc.7z");
             t.Copy("galaxy.rar");
-            t.Dat("<game name=\"pacman\">" + TestData.Rom("a.bin") + TestData.Rom("b.bin") + "</game>"
+            string bad = Path.Combine(t.Source, "bad.zip");
+            using (var zip = new ZipFile())
+            {
+                zip.CompressionLevel = Ionic.Zlib.CompressionLevel.None;
+                zip.AddEntry("bad.bin", TestData.Content("bad.bin"));
+                zip.Save(bad);
+            }
+            byte[] corrupt = File.ReadAllBytes(bad);
+            corrupt[corrupt.Length / 2] ^= 0xff;
+            File.WriteAllBytes(bad, corrupt);
+            t.Dat("<game name=\"bad\">" + TestData.Rom("bad.bin") + "</game>"
+                + "<game name=\"pacman\">" + TestData.Rom("a.bin") + TestData.Rom("b.bin") + "</game>"
                 + "<game name=\"pacmanc\" cloneof=\"pacman\">" + TestData.Rom("a.bin", "a.bin") + TestData.Rom("c.bin") + "</game>"
                 + "<game name=\"galaxy\">" + TestData.Rom("g1.bin") + TestData.Rom("g2.bin") + "</game>");
 
@@ -27,6 +42,25 @@ namespace Yarm.Tests
             t.AssertHolds("roms/pacman.zip", "a.bin", "b.bin");
             t.AssertHolds("roms/pacmanc.zip", "c.bin");
             t.AssertHolds("roms/galaxy.zip", "g1.bin", "g2.bin");
+            Assert.False(File.Exists(Path.Combine(t.Dest, "roms", "bad.zip")));
+        }
+
+        [Fact]
+        public void StopBeforeOrRightAfterStartEndsTheRunWithNoSetWritten()
+        {
+            var t = new TestData();
+            t.Zip("pacman.zip", "a.bin");
+            t.Dat("<game name=\"pacman\">" + TestData.Rom("a.bin") + "</game>");
+            RomWorker worker = t.Worker();
+            var done = new ManualResetEvent(false);
+            worker.TerminateEvent += () => done.Set();
+
+            worker.Terminate();
+            worker.Start(new WorkerContext());
+            worker.Terminate();
+
+            Assert.True(done.WaitOne(20000), "the stopped worker never ran");
+            Assert.False(File.Exists(Path.Combine(t.Dest, "roms", "pacman.zip")));
         }
 
         [Fact]
@@ -76,12 +110,16 @@ namespace Yarm.Tests
             t.Zip("sndwhole.zip", "w1.wav", "w2.wav");
             t.Zip("sndgame.zip", "boom.wav");
             t.Copy("sndgame.7z");
+            t.Zip("g2.zip", "s1.wav", "s2.wav");
             t.Dat("<game name=\"sndwhole\"><sample name=\"w1.wav\"/><sample name=\"w2.wav\"/></game>"
-                + "<game name=\"sndgame\"><sample name=\"boom.wav\"/><sample name=\"zap.wav\"/></game>");
+                + "<game name=\"sndgame\"><sample name=\"boom.wav\"/><sample name=\"zap.wav\"/></game>"
+                + "<game name=\"shgame\" sampleof=\"shared\"><sample name=\"s1.wav\"/><sample name=\"s2.wav\"/></game>"
+                + "<game name=\"g2\"/><game name=\"nosnd\" sampleof=\"ghost\"/>");
 
             t.Run();
 
             Assert.Equal(File.ReadAllBytes(Path.Combine(t.Source, "sndwhole.zip")), File.ReadAllBytes(Path.Combine(t.Dest, "samples", "sndwhole.zip")));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(t.Source, "g2.zip")), File.ReadAllBytes(Path.Combine(t.Dest, "samples", "shared.zip")));
             t.AssertHolds("samples/sndgame.zip", "boom.wav", "zap.wav");
             Assert.False(Directory.Exists(Path.Combine(t.Dest, "incomplete")));
         }
@@ -116,6 +154,11 @@ namespace Yarm.Tests
             Assert.Contains("Unable to read file " + broken, log);
             Assert.Contains("FolderCrawler Thread Terminated", log);
             Assert.Contains("Generate " + Path.Combine(t.Dest, "roms") + "\\pacman.zip", log);
+
+            Logger.Singleton.Close();
+            Logger.Singleton.Log("logged after the file was closed");
+            Logger.Singleton.Close();
+            Assert.Contains("logged after the file was closed", File.ReadAllText("Yarm.log"));
         }
     }
 }

@@ -28,9 +28,15 @@ namespace Yarm.Indexer
 
         public void Start(Object context)
         {
-            if (state == ABWSTATE.IDLE) {
-                thread = new Thread(MainThreadLoop);
-                thread.Start(context);
+            lock (this) {
+                if (state == ABWSTATE.IDLE) {
+                    // Set before the thread begins, so a second Start sees this run and a stop
+                    // requested right after Start is kept; a stop from a previous run is cleared.
+                    terminateRequested = false;
+                    state = ABWSTATE.RUNNING;
+                    thread = new Thread(MainThreadLoop);
+                    thread.Start(context);
+                }
             }
         }
 
@@ -39,18 +45,14 @@ namespace Yarm.Indexer
 
         private void MainThreadLoop(Object data)
         {
-            // Cleared here so a stop requested during a previous run does not end the new one at
-            // once.
-            terminateRequested = false;
-            state = ABWSTATE.RUNNING;
-
             try {
                 ThreadLoop(data);
             } finally {
                 // Set even on normal or failing exit, so loops polling TerminateRequested see the
                 // job as stopped.
                 TerminateRequested = true;
-                state = ABWSTATE.IDLE;
+                lock (this)
+                    state = ABWSTATE.IDLE;
                 // Copied to a local so a listener removed meanwhile is not called through a null
                 // field.
                 TerminateEventHandler handler = TerminateEvent;
@@ -66,8 +68,13 @@ namespace Yarm.Indexer
 
         public void Terminate()
         {
-            terminateRequested = true;
-            state = ABWSTATE.TERMINATING;
+            lock (this) {
+                terminateRequested = true;
+                // An idle worker stays IDLE, so a stop with no run active does not block later
+                // starts.
+                if (state == ABWSTATE.RUNNING)
+                    state = ABWSTATE.TERMINATING;
+            }
         }
 
         private enum ABWSTATE

@@ -36,22 +36,25 @@ namespace Yarm.Indexer
                 // The found archive is copied byte for byte and is not rebuilt. Errors are logged
                 // and do not stop the thread.
                 byte[] bytes = new byte[2048];
-                Stream os = System.IO.File.Create(dest);
-                Stream ips = System.IO.File.OpenRead(found.Filename);
-                while (true)
+                using (Stream os = System.IO.File.Create(dest))
+                using (Stream ips = System.IO.File.OpenRead(found.Filename))
                 {
-                    int len = ips.Read(bytes, 0, bytes.Length);
-                    if (len <= 0)
-                        break;
+                    while (true)
+                    {
+                        int len = ips.Read(bytes, 0, bytes.Length);
+                        if (len <= 0)
+                            break;
 
-                    os.Write(bytes, 0, len);
+                        os.Write(bytes, 0, len);
+                    }
                 }
-                os.Close();
-                ips.Close();
             }
             catch (Exception ex)
             {
                 Yarm.Stats.Logger.Singleton.Log(ex.ToString());
+                // A partial copy is removed, so a later run does not take the set as done.
+                if (System.IO.File.Exists(dest))
+                    System.IO.File.Delete(dest);
             }
 
         }
@@ -161,7 +164,18 @@ namespace Yarm.Indexer
                             Directory.CreateDirectory(dir);
                             Yarm.Stats.Logger.Singleton.Log("  Generate Disk: " + filename);
                             Stream s = System.IO.File.Create(filename);
-                            ExtractFromSources(gc, s);
+                            try
+                            {
+                                ExtractFromSources(gc, s);
+                            }
+                            catch
+                            {
+                                // A partial disk is removed, so a later run does not skip it as
+                                // existing.
+                                s.Close();
+                                System.IO.File.Delete(filename);
+                                throw;
+                            }
                             s.Close();
                         }
                     }
@@ -228,7 +242,7 @@ namespace Yarm.Indexer
                 {
                     GameFile choose = founds[0] as GameFile;
                     Game mameGame = app.Games.getMAMEGame(choose.Name);
-                    if (mameGame != null && mameGame.Manufacturer == ss.SamplesOf.Manufacturer)
+                    if (mameGame != null && ss.SamplesOf != null && mameGame.Manufacturer == ss.SamplesOf.Manufacturer)
                         Yarm.Stats.Logger.Singleton.Log("Samples from " + ss.Name + " taken from " + choose.Name + " may be wrong but same manufacturer:" + ss.SamplesOf.Manufacturer);
                     else
                         Yarm.Stats.Logger.Singleton.Log("Samples from " + ss.Name + " taken from " + choose.Name + " may be wrong");
@@ -294,17 +308,23 @@ namespace Yarm.Indexer
             unrar.CallbackContext = os;
             unrar.DataAvailable += unrar_DataAvailable;
             unrar.Open(filename, Unrar.OpenMode.Extract);
-            while (unrar.ReadHeader())
-                if (unrar.CurrentFile.FileName == entry)
-                {
-                    // Test decompresses the current entry, and its bytes arrive through
-                    // unrar_DataAvailable into the stream set as CallbackContext.
-                    unrar.Test();
-                    break;
-                }
-                else
-                    unrar.Skip();
-            unrar.Close();
+            try
+            {
+                while (unrar.ReadHeader())
+                    if (unrar.CurrentFile.FileName == entry)
+                    {
+                        // Test decompresses the current entry, and its bytes arrive through
+                        // unrar_DataAvailable into the stream set as CallbackContext.
+                        unrar.Test();
+                        break;
+                    }
+                    else
+                        unrar.Skip();
+            }
+            finally
+            {
+                unrar.Close();
+            }
         }
 
         private void ExtractFromZip(string filename, string entry, Stream os)
@@ -348,38 +368,45 @@ namespace Yarm.Indexer
             catch (Exception ex)
             {
                 Yarm.Stats.Logger.Singleton.Log(ex.ToString());
+                // Passed on, so a set is not written with a truncated or empty rom.
+                throw;
             }
         }
         private void ExtractFrom7Zip(string filename, string entry, Stream os)
         {
             SevenZip.SevenZipExtractor sz = new SevenZip.SevenZipExtractor(filename);
-            
-            for (int i = 0; i < sz.FilesCount; i++)
+            try
             {
-
-                if (sz.ArchiveFileNames[i].ToLower() == entry)
+                for (int i = 0; i < sz.FilesCount; i++)
                 {
-                    sz.ExtractFile(i, os);
 
-                    break;
+                    if (sz.ArchiveFileNames[i].ToLower() == entry)
+                    {
+                        sz.ExtractFile(i, os);
+
+                        break;
+                    }
                 }
             }
-
-            sz.Dispose();
+            finally
+            {
+                sz.Dispose();
+            }
         }
         private void ExtractFromFile(string filename, Stream os)
         {
             byte[] bytes = new byte[1024];
-            Stream ips = System.IO.File.OpenRead(filename);
-            while (true)
+            using (Stream ips = System.IO.File.OpenRead(filename))
             {
-                int len = ips.Read(bytes, 0, bytes.Length);
-                if (len <= 0)
-                    break;
+                while (true)
+                {
+                    int len = ips.Read(bytes, 0, bytes.Length);
+                    if (len <= 0)
+                        break;
 
-                os.Write(bytes, 0, len);
+                    os.Write(bytes, 0, len);
+                }
             }
-            ips.Close();
 
         }
         /// <summary>
@@ -537,7 +564,15 @@ namespace Yarm.Indexer
                 for (int i = ctx.FromIdx; i <= ctx.ToIdx && app.TerminateRequested == false; i++)
                 {
                     List<GameContainer> dups = ctx.Games[i];//list of duplicated game (same md5) but known as different zip (+ neogeo stuffs priority et al)
-                    Analyze(ctx.Wctx, fc, dups);
+                    try
+                    {
+                        Analyze(ctx.Wctx, fc, dups);
+                    }
+                    catch (Exception e)
+                    {
+                        // A group that fails is logged and the thread goes on with the next one.
+                        Yarm.Stats.Logger.Singleton.Log(e.ToString());
+                    }
                 }
 
             }

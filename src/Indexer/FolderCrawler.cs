@@ -528,50 +528,55 @@ namespace Yarm.Indexer
             Unrar unrar = new Unrar();
             unrar.DataAvailable +=new DataAvailableHandler(unrar_DataAvailable);
             unrar.Open(filename, Unrar.OpenMode.Extract);
-
-            // Read entries
-            while (unrar.ReadHeader())
+            try
             {
-
-                // Entries that are skipped must still be Skip()ed so the next ReadHeader advances
-                // to the following header.
-                if (unrar.CurrentFile.IsDirectory || unrar.CurrentFile.UnpackedSize <=0)
-                {
-                    unrar.Skip();
-                    continue;
-                }
-
-                GameComponent gc = new GameComponent();
-                gc.Name = Path.GetFileName(unrar.CurrentFile.FileName);
-
-                if (gc.Name.ToLower().EndsWith(".wav"))
-                {
-                        gc.Sha1 = Sha1Value.fromSample(gc);
-                        unrar.Skip();
-                }
-                else
+                // Read entries
+                while (unrar.ReadHeader())
                 {
 
-                    if (computeSHA1)
+                    // Entries that are skipped must still be Skip()ed so the next ReadHeader advances
+                    // to the following header.
+                    if (unrar.CurrentFile.IsDirectory || unrar.CurrentFile.UnpackedSize <=0)
                     {
-                        gc.Sha1 = Sha1Value.fromString(getSHA1FromRAREntry(ctx,unrar));
+                        unrar.Skip();
+                        continue;
+                    }
+
+                    GameComponent gc = new GameComponent();
+                    gc.Name = Path.GetFileName(unrar.CurrentFile.FileName);
+
+                    if (gc.Name.ToLower().EndsWith(".wav"))
+                    {
+                            gc.Sha1 = Sha1Value.fromSample(gc);
+                            unrar.Skip();
                     }
                     else
                     {
-                        // Without computeSHA1 only the CRC from the header is kept, so archives
-                        // are not decompressed.
-                        gc.Sha1 = Sha1Value.fromCRC(unrar.CurrentFile.FileCRC);
-                        unrar.Skip();   // Do not extract entries (save time)
+
+                        if (computeSHA1)
+                        {
+                            gc.Sha1 = Sha1Value.fromString(getSHA1FromRAREntry(ctx,unrar));
+                        }
+                        else
+                        {
+                            // Without computeSHA1 only the CRC from the header is kept, so archives
+                            // are not decompressed.
+                            gc.Sha1 = Sha1Value.fromCRC(unrar.CurrentFile.FileCRC);
+                            unrar.Skip();   // Do not extract entries (save time)
+                        }
                     }
-                }
                                 
-                game.addComponent(gc);
-                ConcurrentUpdateGameComponentDb(gc);
+                    game.addComponent(gc);
+                    ConcurrentUpdateGameComponentDb(gc);
 
 
+                }
             }
-
-            unrar.Close();
+            finally
+            {
+                // Closed even when a corrupt archive throws, so its file is not left locked.
+                unrar.Close();
+            }
             ConcurrentUpdateGameDb(game);
 
         }
@@ -584,48 +589,50 @@ namespace Yarm.Indexer
             game.Filename = filename;
 
             SevenZipExtractor arch = new SevenZipExtractor(filename);
-
-
-
-            // Process all entries
-            for (int i = 0; i < arch.FilesCount; i++)
+            try
             {
-
-                ArchiveFileInfo entry = arch.ArchiveFileData[i];
-                // Zero-size entries, which include directories, are left out of the game.
-                if (entry.Size == 0)
+                // Process all entries
+                for (int i = 0; i < arch.FilesCount; i++)
                 {
-                    continue;
-                }
 
-                GameComponent gc = new GameComponent();
-                gc.Name = System.IO.Path.GetFileName(arch.ArchiveFileNames[i]);
-
-                if (gc.Name.ToLower().EndsWith(".wav"))
-                {
-                        gc.Sha1 = Sha1Value.fromSample(gc);
-                }else{
-
-                    if (computeSHA1)
+                    ArchiveFileInfo entry = arch.ArchiveFileData[i];
+                    // Zero-size entries, which include directories, are left out of the game.
+                    if (entry.Size == 0)
                     {
-                        SHA1Stream stream = new SHA1Stream();
-                        arch.ExtractFile(i, stream);
-                        // Close disposes the stream and finishes its hash, which getHash needs.
-                        stream.Close();
-                        string hash = stream.getHash();
-                        gc.Sha1 = Sha1Value.fromString(hash);
+                        continue;
                     }
-                    else
-                    {
-                        gc.Sha1 = Sha1Value.fromCRC(entry.Crc);
-                    }
-                }
 
-                game.addComponent(gc);
-                ConcurrentUpdateGameComponentDb(gc);
+                    GameComponent gc = new GameComponent();
+                    gc.Name = System.IO.Path.GetFileName(arch.ArchiveFileNames[i]);
+
+                    if (gc.Name.ToLower().EndsWith(".wav"))
+                    {
+                            gc.Sha1 = Sha1Value.fromSample(gc);
+                    }else{
+
+                        if (computeSHA1)
+                        {
+                            SHA1Stream stream = new SHA1Stream();
+                            arch.ExtractFile(i, stream);
+                            // Close disposes the stream and finishes its hash, which getHash needs.
+                            stream.Close();
+                            string hash = stream.getHash();
+                            gc.Sha1 = Sha1Value.fromString(hash);
+                        }
+                        else
+                        {
+                            gc.Sha1 = Sha1Value.fromCRC(entry.Crc);
+                        }
+                    }
+
+                    game.addComponent(gc);
+                    ConcurrentUpdateGameComponentDb(gc);
+                }
             }
-
-            arch.Dispose();
+            finally
+            {
+                arch.Dispose();
+            }
             ConcurrentUpdateGameDb(game);
 
         }

@@ -184,12 +184,12 @@ namespace Yarm.Indexer
 
                 foreach (String folder in SourceFolders)
                 {
-                    // Case-insensitive substring test, so a source path is rejected if it contains
-                    // the root path anywhere, not only as a prefix. Every overlapping source is
-                    // reported before returning.
-                    if (folder.ToLower().IndexOf(rootFolder.ToLower()) != -1)
+                    // Case-insensitive substring test both ways, so a source path is rejected if it
+                    // contains the root path anywhere, not only as a prefix, or the root path
+                    // contains it. Every overlapping source is reported before returning.
+                    if (folder.ToLower().IndexOf(rootFolder.ToLower()) != -1 || rootFolder.ToLower().IndexOf(folder.ToLower()) != -1)
                     {
-                        MessageBox.Show("folders overlap !\nSource cannot be in Destination:\n"+RootFolder+"\n"+folder, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        MessageBox.Show("folders overlap !\nSource and Destination cannot be inside each other:\n"+RootFolder+"\n"+folder, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         oko = false;
                     }
                 }

@@ -16,22 +16,26 @@ namespace Yarm.Indexer
         /// reads and seeks do nothing.
         /// </summary>
         private SHA1CryptoServiceProvider cryptoTransformSHA1 = new SHA1CryptoServiceProvider();
+        private string hash = null;
 
         public SHA1Stream() {
             cryptoTransformSHA1.Initialize();
         }
         /// <summary>
-        /// The hash is finished only on Dispose, so getHash must be called after Close, not before.
+        /// The hash is finished only on the first Dispose, which also releases the provider, so
+        /// getHash must be called after Close, not before.
         /// </summary>
         protected override void Dispose(bool disposing)
         {
             base.Dispose(disposing);
+            if (hash != null) return;
             byte[] buf = new byte[0];
             cryptoTransformSHA1.TransformFinalBlock(buf, 0, 0);
+            hash = BitConverter.ToString(cryptoTransformSHA1.Hash).Replace("-", "");
+            cryptoTransformSHA1.Dispose();
         }
 
         public string getHash() {
-            string hash = BitConverter.ToString(cryptoTransformSHA1.Hash).Replace("-", "");
             return hash; 
         }
 
@@ -86,7 +90,7 @@ namespace Yarm.Indexer
         /// hashed.
         /// </summary>
         public override void Write(byte[] buffer, int offset, int count) {
-            cryptoTransformSHA1.TransformBlock(buffer, offset, count, buffer,0);        
+            cryptoTransformSHA1.TransformBlock(buffer, offset, count, null, 0);        
         }
 
     }

@@ -80,6 +80,7 @@ namespace Yarm.Model
 			    sha1CSP.TransformFinalBlock(dummy, 0, 0);
 
 			    string shaResult = BitConverter.ToString(sha1CSP.Hash).Replace("-", "");
+			    sha1CSP.Dispose();
 
 				sha1 = Sha1Value.fromString(shaResult);
 				

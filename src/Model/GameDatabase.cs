@@ -84,26 +84,28 @@ namespace Yarm.Model {
                         if (parent == null) {
                             Logger.Singleton.Log(game.Name + " sampleOf unknown: " + game.SampleOf);
                             Logger.Singleton.Log("Create new SampleSet " + game.SampleOf);
-                            // Needs a sample set registered under the game's own name to copy
-                            // from.
+                            // Built only from a sample set registered under the game's own
+                            // name; without one there is nothing to copy.
                             SampleSet gameSampleOf = getMAMESampleSet(game.Name);
-                            SampleSet ss = new SampleSet();
-                            ss.Name = game.SampleOf;
-                            foreach (GameComponent s in gameSampleOf.Components) {
-                                if (s is Sample) {
-                                    // New Sample objects are created, so the new set shares no
-                                    // component instances with the source set.
-                                    Sample sample = new Sample();
-                                    sample.Name = s.Name;
-                                    sample.Sha1 = s.Sha1;
-                                    sample.Status = s.Status;
-                                    ss.addComponent(sample);
+                            if (gameSampleOf != null) {
+                                SampleSet ss = new SampleSet();
+                                ss.Name = game.SampleOf;
+                                foreach (GameComponent s in gameSampleOf.Components) {
+                                    if (s is Sample) {
+                                        // New Sample objects are created, so the new set shares no
+                                        // component instances with the source set.
+                                        Sample sample = new Sample();
+                                        sample.Name = s.Name;
+                                        sample.Sha1 = s.Sha1;
+                                        sample.Status = s.Status;
+                                        ss.addComponent(sample);
+                                    }
                                 }
+                                Logger.Singleton.Log("Add sampleSet " + ss.Name);
+                                // Once registered, later games with the same SampleOf find this set,
+                                // so only one is built per name.
+                                Add(ss);
                             }
-                            Logger.Singleton.Log("Add sampleSet " + ss.Name);
-                            // Once registered, later games with the same SampleOf find this set,
-                            // so only one is built per name.
-                            Add(ss);
                         }
                     }
                     if (game.RomOf != null) {

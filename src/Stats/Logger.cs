@@ -29,18 +29,19 @@ namespace Yarm.Stats
 
         public void Delete()
         {
-            Close();
+            if (stream != null)
+                Close();
             if (File.Exists("Yarm.log"))
             {
                 File.Delete("Yarm.log");                
             }            
         }
 
-        private void concurrentLog(List<string> list)
+        private void concurrentLog(List<string> list, int timeout = 1)
         {
-            // Waits only one millisecond; if another thread is writing, this flush is dropped and
-            // the messages stay buffered for a later try.
-            bool ret = ioMutex.WaitOne(1);
+            // Waits only one millisecond unless Close asks for longer; if another thread is
+            // writing, this flush is dropped and the messages stay buffered for a later try.
+            bool ret = ioMutex.WaitOne(timeout);
             
             if (!ret)
             {
@@ -114,18 +115,21 @@ namespace Yarm.Stats
 
         public void Close()
         {
-            // Closing does nothing if no flush has opened the file yet.
-            if (stream != null)
-            {
+            List<string> l;
 
-                List<string> l;
-                
-                // Close all sub log files
+            // Close all sub log files; a buffer still holding lines opens the file if no flush
+            // has yet, and each waits for the file instead of being skipped.
+            lock (threadsLog)
+            {
                 foreach (List< string> thlog in threadsLog.Values) {
                     l = thlog;
-                    concurrentLog(l);
+                    if (l.Count > 0)
+                        concurrentLog(l, Timeout.Infinite);
                 }
+            }
 
+            if (stream != null)
+            {
                 stream.Flush();
                 stream.Close();
                 stream = null;
