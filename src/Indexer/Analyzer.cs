@@ -35,19 +35,8 @@ namespace Yarm.Indexer
             {
                 // The found archive is copied byte for byte and is not rebuilt. Errors are logged
                 // and do not stop the thread.
-                byte[] bytes = new byte[2048];
                 using (Stream os = System.IO.File.Create(dest))
-                using (Stream ips = System.IO.File.OpenRead(found.Filename))
-                {
-                    while (true)
-                    {
-                        int len = ips.Read(bytes, 0, bytes.Length);
-                        if (len <= 0)
-                            break;
-
-                        os.Write(bytes, 0, len);
-                    }
-                }
+                    ExtractFromFile(found.Filename, os);
             }
             catch (Exception ex)
             {
