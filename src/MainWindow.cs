@@ -89,7 +89,7 @@ namespace Yarm
 
             int progress = Math.Max(0, Math.Min(100, ctx.CurrentProgress));
             string stats = String.Format("{0}/{1} {2}\nGames: {3}  Elements: {4}\nElapsed: {5:hh\\:mm\\:ss}  Remain: {6:hh\\:mm\\:ss}",
-                ctx.CurrentCount, ctx.TotalCount, ctx.CurrenItem, ctx.TotalGamesCount, ctx.CurrentElementsCount, ctx.Elapsed, ctx.Remain);
+                ctx.CurrentCount, ctx.TotalCount, ctx.CurrentItem, ctx.TotalGamesCount, ctx.CurrentElementsCount, ctx.Elapsed, ctx.Remain);
             RunOnUI(delegate
             {
                 progressBar.Value = progress;

@@ -537,7 +537,7 @@ namespace Yarm.Indexer
             }
             // Each group must hold at least one game. Progress advances once per group, not once
             // per game.
-            ctx.CurrenItem = dups[0].Name;
+            ctx.CurrentItem = dups[0].Name;
             ctx.ConcurrentIncCurrentCount();
             app.UpdateStats(ctx, false);
 

@@ -69,7 +69,7 @@ namespace Yarm.Indexer
             // stats update happens under its own mutex.
             gdbGuardian.WaitOne();
             gdb.Add(game);
-            wctx.CurrenItem = game.Name;
+            wctx.CurrentItem = game.Name;
             wctx.ConcurrentIncCurrentCount();
             app.UpdateStats(wctx, false);
             gdbGuardian.ReleaseMutex();

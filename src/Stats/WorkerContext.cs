@@ -8,7 +8,7 @@ namespace Yarm.Stats {
     public class WorkerContext {
         Mutex countMutex = new Mutex();
         
-        string currenItem;
+        string currentItem;
         int currentGamesCount;
         int currentElementsCount;
         int totalGamesCount;
@@ -25,9 +25,9 @@ namespace Yarm.Stats {
         int currentProgress;
         string currentStatus;
 
-        public string CurrenItem {
-            get { return currenItem; }
-            set { currenItem = value; }
+        public string CurrentItem {
+            get { return currentItem; }
+            set { currentItem = value; }
         }
         public int CurrentGamesCount {
             get { return currentGamesCount; }
