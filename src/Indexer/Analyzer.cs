@@ -139,7 +139,7 @@ namespace Yarm.Indexer
                 {                
                     if (gc is Rom && !(gc as Rom).Clone && gc.Founds != null && gc.Founds.Count > 0)
                     {
-                        ZipEntry entry = os.PutNextEntry(gc.Name);
+                        os.PutNextEntry(gc.Name);
                         ExtractFromSources(gc, os);
                     }
                     else if (gc is Disk)
@@ -170,7 +170,7 @@ namespace Yarm.Indexer
                     }
                     else if (gc is Sample && gc.Founds != null && gc.Founds.Count > 0)
                     {
-                        ZipEntry entry = os.PutNextEntry(gc.Name);
+                        os.PutNextEntry(gc.Name);
                         ExtractFromSources(gc, os);
                     }
                 }
@@ -529,8 +529,6 @@ namespace Yarm.Indexer
         }
         private void Analyze(Yarm.Stats.WorkerContext ctx, FolderCrawler fc, List<GameContainer> dups)
         {
-            GameDatabase gd = app.Games;
-
             foreach (GameContainer game in dups)
             {
                 Analyze(game, ctx, fc);
@@ -612,7 +610,7 @@ namespace Yarm.Indexer
 
                 threads[i] = new Thread(ThreadAnalyzer);
                 threads[i].Name = "Analyzer from " + ctx.FromIdx + " to " + ctx.ToIdx;
-                threads[i].Start((object)ctx);
+                threads[i].Start(ctx);
 
 
 

@@ -2,10 +2,7 @@ using System;
 using System.Text;
 using Yarm.Model;
 using System.IO;
-using Ionic.Zip;
-using System.Security.Cryptography;
 using Yarm.Stats;
-using SevenZip;
 
 namespace Yarm.Indexer
 {

@@ -284,19 +284,16 @@ namespace Yarm.Indexer
             // Rounded up, so there are never more lists than threads: with 10 files and 3 threads
             // the chunks hold 4, 4 and 2.
             int nbElemByThread = (files.Count + nbThread - 1) / nbThread;
-            int j = 0;
 
             List<string> list = new List<string>();
 
             foreach (string file in files) {
                 list.Add(file);
-                j++;
 
                 if (list.Count == nbElemByThread)
                 {
                     output.Add(list);
                     list = new List<string>();
-                    j = 0;
                 }
             }
 
@@ -427,13 +424,13 @@ namespace Yarm.Indexer
             bool isSample = false;
 
             // sample or disk name from filename
-            string filen = Path.GetFileName(Path.GetFileName(filename));
+            string filen = Path.GetFileName(filename);
 
             // Special case of sample
             if (filename.ToLower().EndsWith(".wav"))
             {
                 Logger.Singleton.Log("ooops WAV file not in ZIP (game name will be the folder):"+filename);
-                hash = Sha1Value.fromSampleName(filen); ;
+                hash = Sha1Value.fromSampleName(filen);
                 isSample = true;
             }
             else
@@ -502,7 +499,7 @@ namespace Yarm.Indexer
 
         private string getSHA1FromRAREntry(ThreadContext ctx, Unrar unrar)
         {
-            SHA1CryptoServiceProvider sha = ctx.CryptoTransformSHA1; ;
+            SHA1CryptoServiceProvider sha = ctx.CryptoTransformSHA1;
             sha.Initialize();
             unrar.CallbackContext = sha;
 
@@ -674,8 +671,7 @@ namespace Yarm.Indexer
                     {
                         if (computeSHA1)
                         {
-                            Stream stream = zipStream;
-                            string hash = getSHA1FromStream(ctx, stream);
+                            string hash = getSHA1FromStream(ctx, zipStream);
                             gc.Sha1 = Sha1Value.fromString(hash);
                         }
                         else

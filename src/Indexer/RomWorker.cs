@@ -431,7 +431,7 @@ namespace Yarm.Indexer
 
                 // ReadWrite sharing lets the logger keep the file open for writing while this
                 // reads it.
-                Stream file = new FileStream("Yarm.log", FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                Stream file = new FileStream(logFilename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 StreamReader reader = new StreamReader(file);
 
                 file.Seek(0, SeekOrigin.End);

@@ -46,7 +46,7 @@ namespace Yarm.Model
 
             // Disks go into both maps, so they can be found by SHA1 or by name.
             if (gc is Disk)
-                AddCHD(gc as Disk);            
+                AddCHD(gc);            
         }
 
         public bool Contains(GameComponent gc)
@@ -59,7 +59,7 @@ namespace Yarm.Model
         {
             bool ret = false;
             // Components that are not a Rom always give false.
-            if (!ret && gc is Rom)
+            if (gc is Rom)
             { 
                 Rom r = gc as Rom;
                 ret = db.ContainsKey(r.Crc);
@@ -76,8 +76,7 @@ namespace Yarm.Model
         {
             // The dictionary indexer throws KeyNotFoundException when the SHA1 is absent, so check
             // Contains first.
-            List<GameComponent> ret = db[gc.Sha1];
-            return ret;
+            return db[gc.Sha1];
         }
 
         //for 0-length files since no sha1
@@ -86,7 +85,7 @@ namespace Yarm.Model
             List<GameComponent> ret = null;
             // Gives null for components that are not a Rom. For a Rom whose CRC is absent, the
             // indexer throws.
-            if (ret == null && gc is Rom)
+            if (gc is Rom)
             {
                 Rom r = gc as Rom;
                 ret = db[r.Crc];

@@ -125,8 +125,7 @@ namespace Yarm.Model
         {
             // Padded to 16 + 16 + 8 digits, the layout fromString reads back, leading zeros
             // included.
-            string fmt = string.Format("{0:X16}{1:X16}{2:X8}", v1, v2, v3);
-            return fmt;
+            return string.Format("{0:X16}{1:X16}{2:X8}", v1, v2, v3);
         }
     }
 }

@@ -115,16 +115,13 @@ namespace Yarm.Stats
 
         public void Close()
         {
-            List<string> l;
-
             // Close all sub log files; a buffer still holding lines opens the file if no flush
             // has yet, and each waits for the file instead of being skipped.
             lock (threadsLog)
             {
                 foreach (List< string> thlog in threadsLog.Values) {
-                    l = thlog;
-                    if (l.Count > 0)
-                        concurrentLog(l, Timeout.Infinite);
+                    if (thlog.Count > 0)
+                        concurrentLog(thlog, Timeout.Infinite);
                 }
             }
 
