@@ -180,7 +180,7 @@ namespace Yarm.Indexer
             else
             {
 
-                bool oko = true;
+                bool ok = true;
 
                 foreach (String folder in SourceFolders)
                 {
@@ -190,20 +190,20 @@ namespace Yarm.Indexer
                     if (folder.ToLower().IndexOf(rootFolder.ToLower()) != -1 || rootFolder.ToLower().IndexOf(folder.ToLower()) != -1)
                     {
                         MessageBox.Show("folders overlap !\nSource and Destination cannot be inside each other:\n"+RootFolder+"\n"+folder, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                        oko = false;
+                        ok = false;
                     }
                 }
 
-                if (!oko) return;
+                if (!ok) return;
 
                 // The && chain stops at the first failure, so only one error box is shown and
                 // later folders are not attempted. Bios and incomplete folders are not created
                 // here.
-                oko = oko && CreateDirectory(RootFolder);
-                oko = oko && CreateDirectory(RomFolder);
-                oko = oko && CreateDirectory(SampleFolder);
+                ok = ok && CreateDirectory(RootFolder);
+                ok = ok && CreateDirectory(RomFolder);
+                ok = ok && CreateDirectory(SampleFolder);
 
-                if (!oko) return;
+                if (!ok) return;
 
                 // Started only after validation, so the early returns above never leave a log
                 // reader running. It stops when termination is requested.
